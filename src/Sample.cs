@@ -70,5 +70,17 @@ namespace GenericHotFolder
                 log.Error(exception.ToString());
             }
         }
+
+        public void OnRename(string oldFileName, string newFileName)
+        {
+            try
+            {
+                log.Info(id + " : Fichier renommé " + oldFileName + " en " + newFileName);
+            }
+            catch (Exception exception)
+            {
+                log.Error(exception.ToString());
+            }
+        }
     }
 }
