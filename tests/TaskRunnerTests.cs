@@ -159,8 +159,8 @@ namespace GenericHotFolder
         [Fact]
         public void KiosqueFilesGoToTheRepositoryAndToKiosqueTools()
         {
-            if (Directory.Exists("G:/Kiosque/Repository"))
-                Directory.Delete("G:/Kiosque/Repository", true);
+            if (Directory.Exists("G:/Kiosque/Repository/ABC"))
+                Directory.Delete("G:/Kiosque/Repository/ABC", true);
             Start("<task id='kiosque'><path>FOLDER</path><assemblies><assembly>Kiosque.dll</assembly></assemblies></task>");
             Drop("bad.xml");
             Assert.True(Logged("IndexOutOfRangeException"));
