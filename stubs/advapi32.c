@@ -1,6 +1,6 @@
-/* Stand-in for the Windows logon calls of advapi32.dll that Impersonator makes, built into
-   libadvapi32.so for Mono's DllImport. It checks no password: an existing local account logs on
-   with its uid as token, an unknown one fails. */
+/* Stand-in for the Windows logon calls that Impersonator makes (advapi32.dll, and kernel32's
+   CloseHandle), built into libadvapi32.so for Mono's DllImport. It checks no password: an existing
+   local account logs on with its uid as token, an unknown one fails. */
 #include <pwd.h>
 #include <stdint.h>
 #include <errno.h>
@@ -27,7 +27,7 @@ int RevertToSelf(void)
     return 1;
 }
 
-/* kernel32's CloseHandle: Mono looks it up among the symbols already loaded, this file's too. */
+/* Mono maps kernel32.dll to the symbols already loaded, this file's among them. */
 int CloseHandle(intptr_t handle)
 {
     return 1;
