@@ -33,6 +33,7 @@ namespace GenericHotFolder
         private static extern bool CloseHandle(IntPtr handle);
 
         private WindowsImpersonationContext impersonationContext;
+        private WindowsIdentity windowsIdentity;
 
         public Impersonator(string userName, string domainName, string password)
         {
@@ -46,7 +47,6 @@ namespace GenericHotFolder
 
         private void ImpersonateValidUser(String userName, String domain, String password)
         {
-            WindowsIdentity tempWindowsIdentity = null;
             IntPtr token = IntPtr.Zero;
             IntPtr tokenDuplicate = IntPtr.Zero;
 
@@ -67,10 +67,10 @@ namespace GenericHotFolder
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 
                 // create a WindowsIdentity based on the new token and impersonate it
-                tempWindowsIdentity = new WindowsIdentity(tokenDuplicate);
-                // Impersonation is still active when this method returns; it is undone only in
-                // Dispose.
-                impersonationContext = tempWindowsIdentity.Impersonate();
+                windowsIdentity = new WindowsIdentity(tokenDuplicate);
+                // Impersonation is still active when this method returns; it is undone, and the
+                // identity with its token disposed, only in Dispose.
+                impersonationContext = windowsIdentity.Impersonate();
             }
             finally {
                 // Both handles are closed even on failure; the WindowsIdentity keeps its own
@@ -87,6 +87,8 @@ namespace GenericHotFolder
             // Null when the constructor threw before impersonating, so Dispose then does nothing.
             if (impersonationContext != null)
                 impersonationContext.Undo();
+            if (windowsIdentity != null)
+                windowsIdentity.Dispose();
         }
 
     }
