@@ -43,7 +43,7 @@ namespace GenericHotFolder
             {
                 // Logs the exception object itself, unlike OnDelete and OnChange, which log its
                 // string.
-                log.Error<Exception>(exception);
+                log.Error(exception);
             }
         }
 
