@@ -1,4 +1,3 @@
-using GenericHotFolder;
 using System;
 
 namespace GenericHotFolder
